@@ -79,6 +79,7 @@ namespace SelvaLia.StreamableDownloader
         {
             // Each account gets its own subfolder, e.g. Output/user1 for the name "user1".
             string folder = outputFolder + "/" + emailOrUsername;
+            string api = Environment.GetEnvironmentVariable("STREAMABLE_API") ?? "https://ajax.streamable.com";
 
             Console.WriteLine();
 
@@ -94,7 +95,7 @@ namespace SelvaLia.StreamableDownloader
                 Console.WriteLine("Logging in...");
 
                 string loginData = new JObject { ["username"] = emailOrUsername, ["password"] = plainPassword }.ToString(Formatting.None);
-                string loginResult = await client.UploadStringTaskAsync("https://ajax.streamable.com/check", loginData);
+                string loginResult = await client.UploadStringTaskAsync($"{api}/check", loginData);
                 var loginJson = JsonConvert.DeserializeObject<JObject>(loginResult);
 
                 // A non-empty "error" field means sign-in failed; the site's "message" is shown
@@ -110,7 +111,7 @@ namespace SelvaLia.StreamableDownloader
                 Console.WriteLine();
 
                 // The whole list is fetched as one page of up to 10000 entries, newest first.
-                var data = await client.DownloadStringTaskAsync("https://ajax.streamable.com/videos?sort=date_added&sortd=DESC&count=10000&page=1");
+                var data = await client.DownloadStringTaskAsync($"{api}/videos?sort=date_added&sortd=DESC&count=10000&page=1");
 
                 var json = JsonConvert.DeserializeObject<JObject>(data);
 
