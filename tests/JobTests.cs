@@ -89,6 +89,20 @@ namespace StreamableDownloader.Tests
         }
 
         [Fact]
+        public void ProgramRunsAloneFromItsOwnFiles()
+        {
+            string alone = Directory.CreateTempSubdirectory().FullName;
+            foreach (string file in new[] { "StreamableDownloader.dll", "StreamableDownloader.runtimeconfig.json" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(alone, file));
+            }
+
+            Download(Path.Combine(alone, "StreamableDownloader.dll"));
+
+            Assert.Equal(4, Directory.GetFiles(Folder).Length);
+        }
+
+        [Fact]
         public void SignInCookiesGoWithTheListing()
         {
             string expected = X509CertificateLoader.LoadCertificateFromFile(standIn.Certificate).Thumbprint;

@@ -198,6 +198,7 @@ namespace Costura
         /// </summary>
         static int isAttached;
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             if (Interlocked.Exchange(ref isAttached, 1) == 1)
