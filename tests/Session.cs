@@ -39,7 +39,7 @@ namespace StreamableDownloader.Tests
             while (true)
             {
                 Task<string> line = process.StandardOutput.ReadLineAsync();
-                if (!line.Wait(deadline - DateTime.Now) || line.Result == null)
+                if (!line.Wait(deadline > DateTime.Now ? deadline - DateTime.Now : TimeSpan.Zero) || line.Result == null)
                 {
                     throw new IOException($"No \"{text}\" in:\n{Output}");
                 }
