@@ -1,5 +1,6 @@
 using SelvaLia.StreamableDownloader;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -38,11 +39,11 @@ namespace StreamableDownloader.Tests
         {
             string text = Download();
 
-            Assert.Contains("Found 4 videos.", text);
+            Assert.Contains("Found 5 videos.", text);
             Assert.Contains("1 Audio Channels\t\t800000 bit/s\t\t1280x720/30fps\t\t1h 2m 5s\t\t3.0 KB\t\t\"a - b c..mp4\"", text);
             string[] names = Regex.Matches(text, "\"(.*)\"\r?\n").Select(match => match.Groups[1].Value).ToArray();
             Assert.Matches("^[A-Za-z0-9]{10}\\.mp4$", names[0]);
-            Assert.Equal(new[] { "a - b c..mp4", "intro.flv", "clip.mp4" }, names.Skip(1));
+            Assert.Equal(new[] { "a - b c..mp4", "intro.flv", "clip.mp4", "clip (2).mp4" }, names.Skip(1));
             for (int i = 0; i < names.Length; i++)
             {
                 Assert.Equal(standIn.Contents[i], File.ReadAllBytes(Path.Combine(Folder, names[i])));
@@ -55,9 +56,9 @@ namespace StreamableDownloader.Tests
             Download();
             string text = Download();
 
-            // The empty title gets a new random name, so only the other three are skipped.
-            Assert.Equal(3, Regex.Matches(text, "Skipped video, already exists - [0-9]/4").Count);
-            Assert.Equal(5, Directory.GetFiles(Folder).Length);
+            // The empty title gets a new random name, so only the other four are skipped.
+            Assert.Equal(4, Regex.Matches(text, "Skipped video, already exists - [0-9]/5").Count);
+            Assert.Equal(6, Directory.GetFiles(Folder).Length);
         }
 
         [Fact]
@@ -69,6 +70,16 @@ namespace StreamableDownloader.Tests
             Assert.True(session.End());
             Assert.DoesNotContain("Found", session.Output.ToString());
             Assert.Empty(Directory.GetFiles(Folder));
+        }
+
+        [Fact]
+        public void RequestThatFailsIsShown()
+        {
+            var environment = new Dictionary<string, string>(standIn.Environment) { ["STREAMABLE_API"] = standIn.Api + "/missing" };
+            using var session = new Session("dotnet", environment, Program, "-email", StandIn.User, "-password", StandIn.Password, "-output", output);
+
+            Assert.Equal("Error: The remote server returned an error: (404) Not Found.", session.WaitFor("Error: "));
+            Assert.True(session.End());
         }
 
         [Fact]
@@ -84,7 +95,7 @@ namespace StreamableDownloader.Tests
             session.WaitFor("Done.");
 
             Assert.Contains("*****\b \b**", session.Output.ToString());
-            Assert.Equal(4, Directory.GetFiles(Folder).Length);
+            Assert.Equal(5, Directory.GetFiles(Folder).Length);
             Assert.True(session.End("\r"));
         }
 
@@ -99,7 +110,7 @@ namespace StreamableDownloader.Tests
 
             Download(Path.Combine(alone, "StreamableDownloader.dll"));
 
-            Assert.Equal(4, Directory.GetFiles(Folder).Length);
+            Assert.Equal(5, Directory.GetFiles(Folder).Length);
         }
 
         [Fact]

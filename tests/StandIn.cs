@@ -16,8 +16,8 @@ namespace StreamableDownloader.Tests
         public const string User = "user1";
         public const string Password = "secret";
 
-        // Newest first. The titles show Run's name rules: none, .flv kept, forbidden characters, no extension.
-        public static readonly string[] Titles = { "", "a/b: c?", "intro.flv", "clip" };
+        // Newest first. The titles show Run's name rules: none, .flv kept, forbidden characters, no extension, a title used twice.
+        public static readonly string[] Titles = { "", "a/b: c?", "intro.flv", "clip", "clip" };
 
         private readonly Session stub;
 

@@ -2,6 +2,7 @@ using Humanlights.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -69,7 +70,14 @@ namespace SelvaLia.StreamableDownloader
             // The ReadLine below holds the process open while Run works. Pressing Enter ends the
             // program even if downloads are still going.
             Task.Run(async () => {
-                await Run(email, password, outputFolder);
+                try
+                {
+                    await Run(email, password, outputFolder);
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine($"Error: {exception.Message}");
+                }
             });
             
             Console.ReadLine();
@@ -121,6 +129,7 @@ namespace SelvaLia.StreamableDownloader
                 Console.WriteLine($"Found {total} {StringEx.Plural(total, "video", "videos")}.");
 
                 int currentVideo = 0;
+                var fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var video in videos)
                 {
                     currentVideo++;
@@ -148,6 +157,14 @@ namespace SelvaLia.StreamableDownloader
                         .Replace(">", "")
                         .Replace("|", "-");
 
+                    // A name already taken in this run gets a number, e.g. a second "clip" becomes
+                    // "clip (2).mp4".
+                    string name = fileName;
+                    for (int copy = 2; !fileNames.Add(fileName); copy++)
+                    {
+                        fileName = $"{Path.GetFileNameWithoutExtension(name)} ({copy}){Path.GetExtension(name)}";
+                    }
+
 
                     // Only the name is checked: any file of that name counts as downloaded,
                     // whatever its size or content.
@@ -166,8 +183,10 @@ namespace SelvaLia.StreamableDownloader
                     Console.WriteLine($"    {mp4["audio_channels"]} Audio Channels\t\t{mp4["bitrate"]} bit/s\t\t{mp4["width"]}x{mp4["height"]}/{mp4["framerate"]}fps\t\t{TimeEx.Format(StringEx.ToDecimal(mp4["duration"].ToString(), decimal.Zero), true, false)}\t\t{ByteEx.Format(StringEx.ToLong(mp4["size"].ToString(), 0L), ByteEx.ByteTypes.Auto, true, "0.0", "{0} {1}").ToUpper()}\t\t\"{fileName}\"");
 
                     
-                    // Videos download one at a time, each awaited before the next starts.
-                    await client.DownloadFileTaskAsync(url, folder + "/" + fileName);
+                    // Videos download one at a time, each awaited before the next starts. A video
+                    // takes its name only once whole.
+                    await client.DownloadFileTaskAsync(url, folder + "/" + fileName + ".part");
+                    File.Move(folder + "/" + fileName + ".part", folder + "/" + fileName);
                 }
 
                 Console.WriteLine("Done.");
