@@ -49,7 +49,7 @@ namespace SelvaLia.StreamableDownloader
 
                     if (key.Key != ConsoleKey.Backspace && key.Key != ConsoleKey.Enter)
                     {
-                        password += key.KeyChar.ToString();
+                        password += key.KeyChar;
                         Console.Write("*");
                     }
                     else
